@@ -53,12 +53,15 @@ namespace TravelExternals.Redis
             return new RedisContext(defaultDb);
         }
         
+        // One multiplexer against localhost, opened on the first call and shared by every local
+        // context after it, as the shared connection is.
+        private static Lazy<ConnectionMultiplexer> localConnection = new Lazy<ConnectionMultiplexer>(() =>
+            RedisConnection.Connect("127.0.0.1", RedisConnection.REDIS_REMOTE_PORT, RedisConnection.DEFAULT_DB, RedisConnection.AUTH_DEFAULT_PASSWORD));
+
         public static RedisContext GetLocalContext(int defaultDb = 0)
         {
 
-            // Opens a fresh multiplexer against localhost on each call, and nothing ever disposes
-            // it, so every call leaves one more connection open.
-            return new RedisContext(RedisConnection.Connect("127.0.0.1", RedisConnection.REDIS_REMOTE_PORT, RedisConnection.DEFAULT_DB, RedisConnection.AUTH_DEFAULT_PASSWORD).GetDatabase(defaultDb));
+            return new RedisContext(localConnection.Value.GetDatabase(defaultDb));
         }
         public void Dispose()
         {

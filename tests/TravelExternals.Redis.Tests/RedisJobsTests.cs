@@ -113,6 +113,7 @@ namespace TravelExternals.Redis.Tests
             local.Client.StringSet(key, "local");
 
             Assert.Equal(6, local.Client.Database);
+            Assert.Same(local.Client.Multiplexer, RedisContext.GetLocalContext(1).Client.Multiplexer);
             Assert.Equal("local", (string)Shared(6).StringGet(key));
             Shared(6).KeyDelete(key);
         }
