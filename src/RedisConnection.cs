@@ -33,7 +33,7 @@ namespace TravelExternals.Redis
 
         public const int DEFAULT_DB = 3;
 
-        private static int _serverPort = 6379;
+        private static int _serverPort = REDIS_REMOTE_PORT;
         /// <summary>
         /// This is not DEFAULT_DB, and neither the lazy connection nor SetOption's defaultDb
         /// changes which database contexts use; RedisContext picks its own index.
