@@ -130,9 +130,7 @@ namespace TravelExternals.Redis
             };
             configuration.EndPoints.Add(serverIpAddr, serverPort);
 
-            ConnectionMultiplexer multiplexer = ConnectionMultiplexer.Connect(configuration);
-
-            return multiplexer;
+            return ConnectionMultiplexer.Connect(configuration);
         }
 
         private void redisConn_InternalError(object sender, InternalErrorEventArgs e)
