@@ -73,13 +73,12 @@ namespace TravelExternals.Redis
         {
             using (RedisContext redisClient = new RedisContext())
             {
+                var messageItemJsonString = JsonConvert.SerializeObject(new PostMessageModel(openId, messageJsonText, templetId));
                 // The list key reuses the channel name, so the same string serves as both queue
                 // and broadcast channel.
-                var listName = WeixinPostMessageChannelName;
-                var messageItemJsonString = JsonConvert.SerializeObject(new PostMessageModel(openId, messageJsonText, templetId));
                 // The push comes before the publish so that a subscriber woken by the broadcast
                 // can already pop the item from the list.
-                redisClient.Client.ListRightPush(listName, messageItemJsonString);
+                redisClient.Client.ListRightPush(WeixinPostMessageChannelName, messageItemJsonString);
 
                 // 订阅能力
                 var channel = new RedisChannel(WeixinPostMessageChannelName, RedisChannel.PatternMode.Auto);
@@ -109,9 +108,8 @@ namespace TravelExternals.Redis
         {
             using (RedisContext redisClient = new RedisContext())
             {
-                var listName = BackgroundTaskQueueName;
                 var jsonString = JsonConvert.SerializeObject(task);
-                redisClient.Client.ListRightPush(listName, jsonString);
+                redisClient.Client.ListRightPush(BackgroundTaskQueueName, jsonString);
                 // 订阅能力
                 var channel = new RedisChannel(BackgroundTaskQueueChannelName, RedisChannel.PatternMode.Auto);
                 redisClient.Client.Publish(channel, jsonString);
